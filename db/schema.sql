@@ -1,0 +1,16 @@
+CREATE TABLE IF NOT EXISTS productlevel (
+  ProductLevelID INT NOT NULL PRIMARY KEY,
+  ProductLevelName VARCHAR(100) NOT NULL,
+  Deleted TINYINT NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS ponta_mappingregionbranch (
+  BranchCode VARCHAR(20) NOT NULL PRIMARY KEY,
+  BranchName VARCHAR(100) NOT NULL
+);
+CREATE TABLE IF NOT EXISTS ponta_mappingstore (
+  ProductLevelID INT NOT NULL,
+  BranchCode VARCHAR(20) NOT NULL,
+  StoreCode VARCHAR(20) NOT NULL,
+  StoreName VARCHAR(100) NOT NULL,
+  StoreType CHAR(1) NOT NULL
+);
