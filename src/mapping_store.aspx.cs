@@ -108,9 +108,9 @@ public partial class Setting_mapping_store : System.Web.UI.Page
             ddlbranch.DataBind();
             // An unmapped level has an empty branch key; setting SelectedValue to a value not in
             // the list would throw, so the first branch stays selected instead.
-            if (!Convert.ToString(gv_setting.DataKeys[e.Row.RowIndex].Values[1]).Equals(""))
+            if (!Convert.ToString(((DataTable)ViewState["settingtable"]).Rows[e.Row.RowIndex]["BranchCode"]).Equals(""))
             {
-                ddlbranch.SelectedValue = Convert.ToString(gv_setting.DataKeys[e.Row.RowIndex].Values[1]);
+                ddlbranch.SelectedValue = Convert.ToString(((DataTable)ViewState["settingtable"]).Rows[e.Row.RowIndex]["BranchCode"]);
             }
 
         }

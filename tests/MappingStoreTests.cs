@@ -35,20 +35,41 @@ public class MappingStoreTests
 
     static string Get() => Http.GetStringAsync(Url).Result;
 
-    // Posts the form back with its hidden fields, text boxes and selects, as clicking the link `target` does.
-    static string Post(string page, string target, Dictionary<string, string>? change = null)
+    static string Attribute(string tag, string name) =>
+        WebUtility.HtmlDecode(Regex.Match(tag, " " + name + "=\"([^\"]*)\"").Groups[1].Value);
+
+    // The values a browser sends: hidden fields, text boxes and each select's selected option (else its first).
+    static Dictionary<string, string> Fields(string page)
     {
         var form = new Dictionary<string, string>();
-        foreach (Match m in Regex.Matches(page, "<input[^>]*name=\"([^\"]*)\"[^>]*?(?:value=\"([^\"]*)\")?[^>]*>"))
-            form[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(m.Groups[2].Value);
-        foreach (Match m in Regex.Matches(page, "<select name=\"([^\"]*)\".*?(?:selected=\"selected\" )?value=\"([^\"]*)\"", RegexOptions.Singleline))
-            form[WebUtility.HtmlDecode(m.Groups[1].Value)] = m.Groups[2].Value;
+        foreach (Match m in Regex.Matches(page, "<input[^>]*>"))
+            form[Attribute(m.Value, "name")] = Attribute(m.Value, "value");
+        foreach (Match m in Regex.Matches(page, "<select.*?</select>", RegexOptions.Singleline))
+        {
+            var options = Regex.Matches(m.Value, "<option[^>]*>");
+            form[Attribute(m.Value, "name")] = Attribute((options.FirstOrDefault(o => o.Value.Contains("selected")) ?? options[0]).Value, "value");
+        }
+        return form;
+    }
+
+    // Posts the form back as clicking the link `target` does, after the user changed the fields in `change`.
+    static string Post(string page, string target, Dictionary<string, string>? change = null)
+    {
+        var form = Fields(page);
         form["__EVENTTARGET"] = target;
         foreach (var pair in change ?? new()) form[pair.Key] = pair.Value;
         var answer = Http.PostAsync(Url, new FormUrlEncodedContent(form)).Result;
         Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
         return answer.Content.ReadAsStringAsync().Result;
     }
+
+    // The names of a row's controls: Food is the grid's first row, Drink its second.
+    const string Food = "gv_setting$ctl02$", Drink = "gv_setting$ctl03$";
+
+    static Dictionary<string, string> Edit(string row, string branch, string code, string name, string type) => new()
+    {
+        [row + "ddlbranchedit"] = branch, [row + "ctl00"] = code, [row + "ctl01"] = name, [row + "ctl02"] = type
+    };
 
     static string Cells(string page) =>
         string.Join("|", Regex.Matches(page, "<td>([^<]*)</td>").Select(m => m.Groups[1].Value));
@@ -59,5 +80,51 @@ public class MappingStoreTests
         string page = Get();
         Assert.Equal("Chiang Mai|Food|S01|Store One|A||Drink|&nbsp;|&nbsp;|&nbsp;", Cells(page));
         Assert.DoesNotContain("Old", page);
+    }
+
+    [Fact]
+    public void EditShowsTheBranchesAndTheRowsStore()
+    {
+        string page = Post(Get(), Food + "editsetting");
+        Assert.Contains(">Bangkok</option>", page);
+        Assert.Equal(Edit(Food, "B02", "S01", "Store One", "A"), Fields(page).Where(f => f.Key.StartsWith(Food)).ToDictionary());
+    }
+
+    [Fact]
+    public void UpdateOnAnUnmappedLevelInsertsItsMapping()
+    {
+        string page = Post(Post(Get(), Drink + "editsetting"), Drink + "updatesetting", Edit(Drink, "B01", "S02", "Store Two", "B"));
+        Assert.Contains("alert('Update data complete.')", page);
+        Assert.Equal("B01|S02|Store Two|B", Mapping(2));
+        Assert.Equal("Chiang Mai|Food|S01|Store One|A|Bangkok|Drink|S02|Store Two|B", Cells(page));
+    }
+
+    [Fact]
+    public void UpdateOnAMappedLevelChangesItsMapping()
+    {
+        string page = Post(Post(Get(), Food + "editsetting"), Food + "updatesetting", Edit(Food, "B01", "S09", "Store Nine", "C"));
+        Assert.Contains("alert('Update data complete.')", page);
+        Assert.Equal("B01|S09|Store Nine|C", Mapping(1));
+    }
+
+    [Fact]
+    public void UpdateRefusesAnEmptyFieldAndALongStoreType()
+    {
+        string page = Post(Post(Get(), Drink + "editsetting"), Drink + "updatesetting", Edit(Drink, "B01", "S02", "", "B"));
+        Assert.Contains("alert('Please insert data.')", page);
+        Assert.Contains(Drink + "ctl00", page);
+        page = Post(Post(Get(), Food + "editsetting"), Food + "updatesetting", Edit(Food, "B01", "S09", "Store Nine", "CC"));
+        Assert.Contains("alert('Store type max charactor = 1.')", page);
+        Assert.Contains(Food + "ctl00", page);
+        Assert.Null(Mapping(2));
+        Assert.Equal("B02|S01|Store One|A", Mapping(1));
+    }
+
+    [Fact]
+    public void CancelLeavesEditModeWithoutWriting()
+    {
+        string page = Post(Post(Get(), Food + "editsetting"), Food + "canclesetting", Edit(Food, "B01", "S09", "Store Nine", "C"));
+        Assert.DoesNotContain("type=\"text\"", page);
+        Assert.Equal("B02|S01|Store One|A", Mapping(1));
     }
 }
