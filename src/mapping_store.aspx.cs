@@ -225,15 +225,15 @@ public partial class Setting_mapping_store : System.Web.UI.Page
         {
             // Unmapped rows have empty store cells and are refused, since there is nothing to
             // delete.
-            if (!gv_setting.Rows[e.RowIndex].Cells[2].Text.ToString().Equals("") && !gv_setting.Rows[e.RowIndex].Cells[3].Text.ToString().Equals("") && !gv_setting.Rows[e.RowIndex].Cells[4].Text.ToString().Equals(""))
+            if (!gv_setting.Rows[e.RowIndex].Cells[2].Text.ToString().Equals("&nbsp;") && !gv_setting.Rows[e.RowIndex].Cells[3].Text.ToString().Equals("&nbsp;") && !gv_setting.Rows[e.RowIndex].Cells[4].Text.ToString().Equals("&nbsp;"))
             {
                 gv_setting.EditIndex = -1;
-                string storecode = gv_setting.Rows[e.RowIndex].Cells[2].Text; ;
+                string storecode = Server.HtmlDecode(gv_setting.Rows[e.RowIndex].Cells[2].Text); ;
                 try
                 {
                     objCon = objDB.EstablishConnection();
-                    // The delete matches on product level and the displayed store code; cell text
-                    // is HTML-encoded, so a code with special characters may not match.
+                    // The delete matches on product level and the displayed store code, decoded from
+                    // the HTML-encoded cell text.
                     objDB.sqlExecute("DELETE FROM ponta_mappingstore WHERE ProductLevelID=" + Convert.ToInt32(gv_setting.DataKeys[e.RowIndex].Values[0]) + " AND StoreCode='" + MySqlHelper.EscapeString(storecode) + "';", objCon);
                     Response.Write("<SCRIPT LANGUAGE='JAVASCRIPT'>alert('Delete complete.')</SCRIPT>");
                     BindTable();

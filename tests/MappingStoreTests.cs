@@ -127,4 +127,30 @@ public class MappingStoreTests
         Assert.DoesNotContain("type=\"text\"", page);
         Assert.Equal("B02|S01|Store One|A", Mapping(1));
     }
+
+    [Fact]
+    public void DeleteConfirmedRemovesAMappingWhoseCodeHoldsAnAmpersand()
+    {
+        Sql("UPDATE ponta_mappingstore SET StoreCode=@code", ("@code", "S&1"));
+        string page = Post(Get(), Food + "deletesetting", new() { ["confirm_value_delete"] = "Yes" });
+        Assert.Contains("alert('Delete complete.')", page);
+        Assert.Null(Mapping(1));
+        Assert.Equal("|Food|&nbsp;|&nbsp;|&nbsp;||Drink|&nbsp;|&nbsp;|&nbsp;", Cells(page));
+    }
+
+    [Fact]
+    public void DeleteAnsweredNoDeletesNothing()
+    {
+        string page = Post(Get(), Food + "deletesetting", new() { ["confirm_value_delete"] = "No" });
+        Assert.Contains("alert('You are canceled.')", page);
+        Assert.Equal("B02|S01|Store One|A", Mapping(1));
+    }
+
+    [Fact]
+    public void DeleteOnAnUnmappedLevelIsRefused()
+    {
+        string page = Post(Get(), Drink + "deletesetting", new() { ["confirm_value_delete"] = "Yes" });
+        Assert.Contains("alert('Delete data failed.')", page);
+        Assert.Equal("B02|S01|Store One|A", Mapping(1));
+    }
 }
