@@ -71,6 +71,10 @@ public class MappingStoreTests
         [row + "ddlbranchedit"] = branch, [row + "ctl00"] = code, [row + "ctl01"] = name, [row + "ctl02"] = type
     };
 
+    // Clicks Edit on a row, fills it in and clicks `link` (Update or Cancel).
+    static string EditThenClick(string row, string link, string branch, string code, string name, string type) =>
+        Post(Post(Get(), row + "editsetting"), row + link, Edit(row, branch, code, name, type));
+
     static string Cells(string page) =>
         string.Join("|", Regex.Matches(page, "<td>([^<]*)</td>").Select(m => m.Groups[1].Value));
 
@@ -93,7 +97,7 @@ public class MappingStoreTests
     [Fact]
     public void UpdateOnAnUnmappedLevelInsertsItsMapping()
     {
-        string page = Post(Post(Get(), Drink + "editsetting"), Drink + "updatesetting", Edit(Drink, "B01", "S02", "Store Two", "B"));
+        string page = EditThenClick(Drink, "updatesetting", "B01", "S02", "Store Two", "B");
         Assert.Contains("alert('Update data complete.')", page);
         Assert.Equal("B01|S02|Store Two|B", Mapping(2));
         Assert.Equal("Chiang Mai|Food|S01|Store One|A|Bangkok|Drink|S02|Store Two|B", Cells(page));
@@ -102,7 +106,7 @@ public class MappingStoreTests
     [Fact]
     public void UpdateOnAMappedLevelChangesItsMapping()
     {
-        string page = Post(Post(Get(), Food + "editsetting"), Food + "updatesetting", Edit(Food, "B01", "S09", "Store Nine", "C"));
+        string page = EditThenClick(Food, "updatesetting", "B01", "S09", "Store Nine", "C");
         Assert.Contains("alert('Update data complete.')", page);
         Assert.Equal("B01|S09|Store Nine|C", Mapping(1));
     }
@@ -110,10 +114,10 @@ public class MappingStoreTests
     [Fact]
     public void UpdateRefusesAnEmptyFieldAndALongStoreType()
     {
-        string page = Post(Post(Get(), Drink + "editsetting"), Drink + "updatesetting", Edit(Drink, "B01", "S02", "", "B"));
+        string page = EditThenClick(Drink, "updatesetting", "B01", "S02", "", "B");
         Assert.Contains("alert('Please insert data.')", page);
         Assert.Contains(Drink + "ctl00", page);
-        page = Post(Post(Get(), Food + "editsetting"), Food + "updatesetting", Edit(Food, "B01", "S09", "Store Nine", "CC"));
+        page = EditThenClick(Food, "updatesetting", "B01", "S09", "Store Nine", "CC");
         Assert.Contains("alert('Store type max charactor = 1.')", page);
         Assert.Contains(Food + "ctl00", page);
         Assert.Null(Mapping(2));
@@ -123,7 +127,7 @@ public class MappingStoreTests
     [Fact]
     public void CancelLeavesEditModeWithoutWriting()
     {
-        string page = Post(Post(Get(), Food + "editsetting"), Food + "canclesetting", Edit(Food, "B01", "S09", "Store Nine", "C"));
+        string page = EditThenClick(Food, "canclesetting", "B01", "S09", "Store Nine", "C");
         Assert.DoesNotContain("type=\"text\"", page);
         Assert.Equal("B02|S01|Store One|A", Mapping(1));
     }
