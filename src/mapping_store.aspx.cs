@@ -33,7 +33,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
     {
         try
         {
-            objCon = objDB.EstablishConnection();
+            objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
             DataTable datasetting = new DataTable();
             // LEFT JOINs keep every product level that is not deleted even without a mapping, so
             // unmapped levels show with empty store columns and can be edited to create one.
@@ -99,7 +99,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
         // equality.
         if (e.Row.RowType == DataControlRowType.DataRow && (e.Row.RowState & DataControlRowState.Edit) > 0)
         {
-            objCon = objDB.EstablishConnection();
+            objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
             DropDownList ddlbranch = (DropDownList)e.Row.FindControl("ddlbranchedit");
             DataTable dtbranch = objDB.List("SELECT * FROM ponta_mappingregionbranch;", objCon);
             ddlbranch.DataSource = dtbranch;
@@ -139,7 +139,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
             String storetype = (row.Cells[4].Controls[0] as TextBox).Text;
             
 
-            objCon = objDB.EstablishConnection();
+            objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
             DataTable dtsetting = new DataTable();
             // One mapping row per product level is assumed: no row means this edit inserts, any
             // row means it updates.
@@ -156,7 +156,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
                     }
                     else
                     {
-                        objCon = objDB.EstablishConnection();
+                        objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
                         objDB.sqlExecute("INSERT INTO ponta_mappingstore (ProductLevelID, BranchCode, StoreCode, StoreName, StoreType) " +
                                         "VALUES (" + productleveling + ", " +
                                                         "'" + MySqlHelper.EscapeString(branchcode) + "'," +
@@ -185,7 +185,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
                     }
                     else
                     {
-                        objCon = objDB.EstablishConnection();
+                        objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
                         // The WHERE matches on the branch code held in the row's data key from the
                         // last bind, not the newly chosen one, so changing the branch still finds
                         // the existing row.
@@ -231,7 +231,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
                 string storecode = Server.HtmlDecode(gv_setting.Rows[e.RowIndex].Cells[2].Text); ;
                 try
                 {
-                    objCon = objDB.EstablishConnection();
+                    objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
                     // The delete matches on product level and the displayed store code, decoded from
                     // the HTML-encoded cell text.
                     objDB.sqlExecute("DELETE FROM ponta_mappingstore WHERE ProductLevelID=" + Convert.ToInt32(gv_setting.DataKeys[e.RowIndex].Values[0]) + " AND StoreCode='" + MySqlHelper.EscapeString(storecode) + "';", objCon);
@@ -260,7 +260,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
     }
     protected void Page_Unload(object sender, EventArgs e)
     {
-        // Each handler reassigns objCon with a new connection, so only the last one opened is
+        // Handlers reuse objCon while it is open, so the one connection a request opens is
         // closed here.
         objCon.Close();
     }

@@ -33,6 +33,10 @@ public class MappingStoreTests
     static string? Mapping(int level) =>
         (string?)Sql("SELECT CONCAT_WS('|', BranchCode, StoreCode, StoreName, StoreType) FROM ponta_mappingstore WHERE ProductLevelID=@id", ("@id", level));
 
+    // The page's connections to the server, besides the one asking.
+    static long PageConnections() =>
+        (long)Sql("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER='pos' AND ID<>CONNECTION_ID()")!;
+
     static string Get() => Http.GetStringAsync(Url).Result;
 
     static string Attribute(string tag, string name) =>
@@ -101,6 +105,8 @@ public class MappingStoreTests
         Assert.Contains("alert('Update data complete.')", page);
         Assert.Equal("B01|S02|Store Two|B", Mapping(2));
         Assert.Equal("Chiang Mai|Food|S01|Store One|A|Bangkok|Drink|S02|Store Two|B", Cells(page));
+        // Listing, the edit row and saving share one connection, so the pool never needs a second.
+        Assert.InRange(PageConnections(), 0, 1);
     }
 
     [Fact]
