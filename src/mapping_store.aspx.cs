@@ -126,7 +126,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
         GridViewRow row = (sender as LinkButton).NamingContainer as GridViewRow;
         // DataKeys index 0 is ProductLevelID and index 1 is BranchCode, matching the grid's
         // DataKeyNames order.
-        int productleveling = Convert.ToInt32(gv_setting.DataKeys[row.RowIndex].Values[0]);
+        int productlevelid = Convert.ToInt32(gv_setting.DataKeys[row.RowIndex].Values[0]);
 
         try
         {
@@ -143,7 +143,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
             DataTable dtsetting = new DataTable();
             // One mapping row per product level is assumed: no row means this edit inserts, any
             // row means it updates.
-            dtsetting = objDB.List("SELECT * FROM ponta_mappingstore WHERE ProductLevelID=" + productleveling + ";", objCon);
+            dtsetting = objDB.List("SELECT * FROM ponta_mappingstore WHERE ProductLevelID=" + productlevelid + ";", objCon);
             if (dtsetting.Rows.Count == 0)
             {
                 // All three text fields must be non-empty; the store type must be exactly one
@@ -158,7 +158,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
                     {
                         objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
                         objDB.sqlExecute("INSERT INTO ponta_mappingstore (ProductLevelID, BranchCode, StoreCode, StoreName, StoreType) " +
-                                        "VALUES (" + productleveling + ", " +
+                                        "VALUES (" + productlevelid + ", " +
                                                         "'" + MySqlHelper.EscapeString(branchcode) + "'," +
                                                         "'" + MySqlHelper.EscapeString(storecode) + "', " +
                                                         "'" + MySqlHelper.EscapeString(storename) + "', " +
@@ -193,7 +193,7 @@ public partial class Setting_mapping_store : System.Web.UI.Page
                                                                     "StoreCode='" + MySqlHelper.EscapeString(storecode) + "', " +
                                                                     "StoreName='" + MySqlHelper.EscapeString(storename) + "', " +
                                                                     "StoreType='" + MySqlHelper.EscapeString(storetype) + "' " +
-                                        "WHERE ProductLevelID=" + productleveling + " AND BranchCode='" + MySqlHelper.EscapeString(Convert.ToString(gv_setting.DataKeys[row.RowIndex].Values[1])) + "';", objCon);
+                                        "WHERE ProductLevelID=" + productlevelid + " AND BranchCode='" + MySqlHelper.EscapeString(Convert.ToString(gv_setting.DataKeys[row.RowIndex].Values[1])) + "';", objCon);
                         Response.Write("<SCRIPT LANGUAGE='JAVASCRIPT'>alert('Update data complete.')</SCRIPT>");
                         gv_setting.EditIndex = -1;
                         BindTable();
