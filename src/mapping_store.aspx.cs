@@ -225,10 +225,10 @@ public partial class Setting_mapping_store : System.Web.UI.Page
         {
             // Unmapped rows have empty store cells and are refused, since there is nothing to
             // delete.
-            if (!gv_setting.Rows[e.RowIndex].Cells[2].Text.ToString().Equals("&nbsp;") && !gv_setting.Rows[e.RowIndex].Cells[3].Text.ToString().Equals("&nbsp;") && !gv_setting.Rows[e.RowIndex].Cells[4].Text.ToString().Equals("&nbsp;"))
+            if (!gv_setting.Rows[e.RowIndex].Cells[2].Text.Equals("&nbsp;") && !gv_setting.Rows[e.RowIndex].Cells[3].Text.Equals("&nbsp;") && !gv_setting.Rows[e.RowIndex].Cells[4].Text.Equals("&nbsp;"))
             {
                 gv_setting.EditIndex = -1;
-                string storecode = Server.HtmlDecode(gv_setting.Rows[e.RowIndex].Cells[2].Text); ;
+                string storecode = Server.HtmlDecode(gv_setting.Rows[e.RowIndex].Cells[2].Text);
                 try
                 {
                     objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
