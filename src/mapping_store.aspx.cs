@@ -34,10 +34,9 @@ public partial class Setting_mapping_store : System.Web.UI.Page
         try
         {
             objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
-            DataTable datasetting = new DataTable();
             // LEFT JOINs keep every product level that is not deleted even without a mapping, so
             // unmapped levels show with empty store columns and can be edited to create one.
-            datasetting = objDB.List("SELECT " +
+            DataTable datasetting = objDB.List("SELECT " +
                                             "pl.ProductLevelID, pt.BranchCode, mb.BranchName, pl.ProductLevelName, pt.StoreCode, pt.StoreName, pt.StoreType " +
                                      "FROM productlevel pl LEFT JOIN ponta_mappingstore pt ON pt.ProductLevelID=pl.ProductLevelID " +
                                                                         "LEFT JOIN ponta_mappingregionbranch mb ON pt.BranchCode=mb.BranchCode " +
@@ -140,10 +139,9 @@ public partial class Setting_mapping_store : System.Web.UI.Page
             
 
             objCon = objCon.State == ConnectionState.Open ? objCon : objDB.EstablishConnection();
-            DataTable dtsetting = new DataTable();
             // One mapping row per product level is assumed: no row means this edit inserts, any
             // row means it updates.
-            dtsetting = objDB.List("SELECT * FROM ponta_mappingstore WHERE ProductLevelID=" + productlevelid + ";", objCon);
+            DataTable dtsetting = objDB.List("SELECT * FROM ponta_mappingstore WHERE ProductLevelID=" + productlevelid + ";", objCon);
             if (dtsetting.Rows.Count == 0)
             {
                 // All three text fields must be non-empty; the store type must be exactly one
